@@ -120,5 +120,153 @@ namespace DBEnginSys.Tests
                 Assert.Contains("升级DBEnginSysTests.Failing错误", e.Message);
             }
         }
+
+        [Fact]
+        public void ProgressWindowIsShownWhileScriptsRun()
+        {
+            using (Server server = new Server())
+            {
+                server.Account("UFData_001_2015", "12.10");
+                List<string> shown = new List<string>();
+                DBAccess access = new DBAccess();
+                access.ProcessMsg += (txt, file, i) =>
+                {
+                    // This handler runs before the window's own, so it sees the previous step.
+                    Form window = Application.OpenForms.OfType<Progress>().Single(f => f.Visible);
+                    shown.Add(window.Controls.OfType<Label>().Single().Text + "|" + window.Controls.OfType<ProgressBar>().Single().Value);
+                };
+
+                access.ExcuteSqlFile(Patch("UFData_001_2015", server.Script("a_cn.sql", "create table T1 (a int)"), server.Script("b_nl.sql", "create table T2 (a int)")), server.Config("12.10"), true);
+
+                Assert.Equal(new[] { "正在升级数据库...|0", "正在执行：a_cn.sql|1" }, shown);
+                Assert.Empty(Application.OpenForms.OfType<Progress>());
+            }
+        }
+
+        [Fact]
+        public void FailingScriptIsRolledBackAndNamed()
+        {
+            using (Server server = new Server())
+            {
+                server.Account("UFData_001_2015", "12.10");
+                string bad = server.Script("b_cn.sql", "create table T2 (a int)\nGO\ninsert into Missing values (1)\nGO\ncreate table T3 (a int)");
+
+                Exception e = Assert.Throws<Exception>(() => new DBAccess().ExcuteSqlFile(Patch("UFData_001_2015", server.Script("a_cn.sql", "create table T1 (a int)"), bad), server.Config("12.10"), false));
+
+                Assert.Contains("运行脚本" + bad + "时出错，出错语句：insert into Missing values (1)", e.Message);
+                List<string> tables = Tables(server, "UFData_001_2015");
+                Assert.Contains("t1", tables);
+                Assert.DoesNotContain("t2", tables);
+                Assert.DoesNotContain("ua_patchlist", tables);
+            }
+        }
+
+        [Fact]
+        public void CustomerValidationAccountNeedsItsPackage()
+        {
+            using (Server server = new Server())
+            {
+                server.Account("UFData_001_2015", "12.10");
+                DBAccess.ExecuteSql(server.Cn + "UFData_001_2015", "insert into AccInformation values ('AA', '1', 'CustomizePortalCaption_1', 'x')");
+                DBConfig patch = Patch("UFData_001_2015", server.Script("a_cn.sql", "create table T1 (a int)"));
+                patch.ConfigFiles.Remove(Hotfix);
+                string caption = null;
+                Timer timer = new Timer { Interval = 200 };
+                timer.Tick += (sender, args) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "版本检查不通过").ToList())
+                    {
+                        caption = box.Text;
+                        box.Close();
+                    }
+                };
+                timer.Start();
+
+                Exception e = Assert.Throws<Exception>(() => new DBAccess().ExcuteSqlFile(patch, server.Config("12.10"), false));
+
+                timer.Dispose();
+                Assert.Equal("版本检查不通过", caption);
+                Assert.Contains("UFData_001_2015库为客户验证版账套", e.Message);
+                Assert.DoesNotContain("t1", Tables(server, "UFData_001_2015"));
+            }
+        }
+
+        [Fact]
+        public void AccountListFallsBackToUfsystemThenPdm()
+        {
+            using (Server server = new Server())
+            {
+                DBAccess access = new DBAccess();
+                Assert.Empty(access.GetUFDataList(server.Cn));
+                DBAccess.ExecuteSql(server.Cn, "create table AA_PDMDatabase (cDatabase nvarchar(100)); insert into AA_PDMDatabase values ('PDMData')");
+                Assert.Equal(new[] { "[PDM]PDMData" }, access.GetUFDataList(server.Cn).ToArray());
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [UFSystem]");
+                Assert.Equal(new[] { "UFSystem" }, access.GetUFDataList(server.Cn).ToArray());
+                server.Account("UFData_001_2015", "12.10");
+                server.Account("UFData_001_20150", "12.10");
+                Assert.Equal(new[] { "UFData_001_2015" }, access.GetUFDataList(server.Cn).ToArray());
+            }
+        }
+
+        [Fact]
+        public void ConnectionsAndHostNameAreChecked()
+        {
+            using (Server server = new Server())
+            {
+                server.Account("UFData_001_2015", "12.10");
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [ufsystem]");
+                SpusConfig config = server.Config("12.10");
+                config.UFDataList.Add("UFData_001_2015");
+                string msg;
+                Assert.True(DBAccess.CheckConfigData(config, out msg));
+                config.UFDataList.Add("UFData_001_2016");
+                Assert.False(DBAccess.CheckConfigData(config, out msg));
+                Assert.StartsWith("数据库 UFData_001_2016 连接不成功", msg);
+                Assert.Equal(Environment.MachineName, DBAccess.GetServerHostName(server.Cn));
+            }
+        }
+
+        [Fact]
+        public void AccountVersionIsMatchedAgainstTheProgram()
+        {
+            using (Server server = new Server())
+            {
+                server.Account("UFData_001_2015", "12.10");
+                server.Account("UFData_001_2016", "11.00");
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [UFData_001_2017]");
+                DBAccess access = new DBAccess();
+                access.ExcuteSqlFile(new DBConfig(), server.Config("12.1x"), false);
+                string err = "";
+                using (System.Data.SqlClient.SqlConnection cn = new System.Data.SqlClient.SqlConnection(server.Cn + "UFData_001_2015"))
+                {
+                    cn.Open();
+                    Assert.True(access.MatchVersion(cn, "UFData_001_2015", ref err));
+                    cn.ChangeDatabase("UFData_001_2016");
+                    Assert.False(access.MatchVersion(cn, "UFData_001_2016", ref err));
+                    Assert.Equal("账套版本为：11.0，程序版本为：12.1", err);
+                    cn.ChangeDatabase("UFData_001_2017");
+                    Assert.Contains("获取年度账UFData_001_2017版本信息出错", Assert.Throws<Exception>(() => access.MatchVersion(cn, "UFData_001_2017", ref err)).Message);
+                }
+            }
+        }
+
+        [Fact]
+        public void MetaDatabaseTakesThePluginsOfItsAccountYears()
+        {
+            using (Server server = new Server())
+            {
+                server.Account("UFData_001_2015", "12.10");
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [UFSystem]");
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [UFMeta_001]");
+                DBAccess.ExecuteSql(server.Cn + "UFSystem", "create table UA_Period (cAcc_Id nvarchar(3), iYear int); insert into UA_Period values ('001', 2015); insert into UA_Period values ('002', 2015)");
+                DBAccess access = new DBAccess();
+
+                access.ExcuteSqlFile(Patch("UFMeta_001", server.Script(@"GL\a.sql", "create table T1 (a int)"), server.Script(@"ZZ\b.sql", "create table T2 (a int)")), server.Config("12.10"), false);
+
+                List<string> tables = Tables(server, "UFMeta_001");
+                Assert.Contains("t1", tables);
+                Assert.DoesNotContain("t2", tables);
+            }
+        }
     }
 }
