@@ -10,14 +10,16 @@ namespace ADODB
     {
         private SqlConnection connection;
 
-        public int ConnectionTimeout { get; set; }
+        public int ConnectionTimeout { get; set; } = 15;
 
         public int CommandTimeout { get; set; }
 
         public void Open(string ConnectionString, string UserID, string Password, int Options)
         {
-            this.connection = new SqlConnection(string.Join(";", ConnectionString.Split(';')
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(string.Join(";", ConnectionString.Split(';')
                 .Where(part => !part.Trim().StartsWith("provider", StringComparison.OrdinalIgnoreCase))));
+            builder.ConnectTimeout = this.ConnectionTimeout;
+            this.connection = new SqlConnection(builder.ConnectionString);
             this.connection.Open();
         }
 

@@ -62,7 +62,7 @@ namespace DBEnginSys.Tests
             using (Server server = new Server())
             {
                 server.Account("UFData_001_2015", "12.10");
-                DBEnginSys.DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [ufsystem]");
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [ufsystem]");
                 DBConfig patch = Patch(
                     "UFData_001_2015",
                     server.Script("a_cn.sql", "create table T1 (a int);\nGO\ninsert into T1 values (1);\n go \ninsert into T1 values (2);"),
@@ -106,7 +106,7 @@ namespace DBEnginSys.Tests
         {
             using (Server server = new Server())
             {
-                DBEnginSys.DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [ufsystem]");
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [ufsystem]");
                 List<string> events = new List<string>();
                 DBAccess access = new DBAccess();
                 access.ProcessMsg += (txt, file, i) => events.Add(file + ":" + i);

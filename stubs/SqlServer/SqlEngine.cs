@@ -175,29 +175,22 @@ namespace SqlServerStandIn
                         command.Parameters.Add(new SqliteParameter(p.Key, p.Value));
                     }
                 }
-                try
+                using (SqliteDataReader reader = command.ExecuteReader())
                 {
-                    using (SqliteDataReader reader = command.ExecuteReader())
+                    for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        for (int i = 0; i < reader.FieldCount; i++)
-                        {
-                            result.Columns.Add(reader.GetName(i));
-                        }
-                        while (reader.FieldCount > 0 && reader.Read())
-                        {
-                            object[] row = new object[reader.FieldCount];
-                            for (int i = 0; i < row.Length; i++)
-                            {
-                                row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                            }
-                            result.Rows.Add(row);
-                        }
-                        result.Affected = reader.FieldCount > 0 ? result.Rows.Count : reader.RecordsAffected;
+                        result.Columns.Add(reader.GetName(i));
                     }
-                }
-                catch (SqliteException e)
-                {
-                    throw new SqlError(102, e.Message.Replace("\r\n", " "));
+                    while (reader.FieldCount > 0 && reader.Read())
+                    {
+                        object[] row = new object[reader.FieldCount];
+                        for (int i = 0; i < row.Length; i++)
+                        {
+                            row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        }
+                        result.Rows.Add(row);
+                    }
+                    result.Affected = reader.FieldCount > 0 ? result.Rows.Count : reader.RecordsAffected;
                 }
             }
             return result;

@@ -76,8 +76,9 @@ namespace SqlServerStandIn
                     this.Send(reply.ToArray());
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
+                // The client went away or sent what this stand-in can't read: only this session ends.
             }
             finally
             {
@@ -148,9 +149,10 @@ namespace SqlServerStandIn
                     this.Transaction(r.ReadUInt16(), w);
                 }
             }
-            catch (SqlError e)
+            catch (Exception e)
             {
-                Error(w, e.Number, 16, e.Message);
+                SqlError error = e as SqlError;
+                Error(w, error != null ? error.Number : 50000, 16, e.Message.Replace("\r\n", " "));
                 status = 0x02;
             }
             if (this.engine.Database != database)
