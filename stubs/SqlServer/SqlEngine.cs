@@ -28,6 +28,7 @@ namespace SqlServerStandIn
 
     public class SqlEngine : IDisposable
     {
+        private const string SysObjectsView = "CREATE VIEW IF NOT EXISTS sysobjects AS SELECT name COLLATE NOCASE AS name, 'U' COLLATE NOCASE AS xtype FROM sqlite_master WHERE type='table'";
         private const RegexOptions I = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private static readonly Regex UseRx = new Regex(@"^\s*use\s+(\[[^\]]+\]|\w+)\s*$", I);
         private static readonly Regex CreateDbRx = new Regex(@"^\s*create\s+database\s+(\[[^\]]+\]|\w+)\s*$", I);
@@ -62,7 +63,7 @@ namespace SqlServerStandIn
             {
                 Exec(master, "CREATE TABLE IF NOT EXISTS sysdatabases (name nvarchar(128) COLLATE NOCASE PRIMARY KEY)");
                 Exec(master, "INSERT OR IGNORE INTO sysdatabases VALUES ('master')");
-                Exec(master, "CREATE VIEW IF NOT EXISTS sysobjects AS SELECT name COLLATE NOCASE AS name, 'U' COLLATE NOCASE AS xtype FROM sqlite_master WHERE type='table'");
+                Exec(master, SysObjectsView);
             }
         }
 
@@ -281,7 +282,7 @@ namespace SqlServerStandIn
             }
             using (SqliteConnection db = Open(this.FileOf(name)))
             {
-                Exec(db, "CREATE VIEW sysobjects AS SELECT name COLLATE NOCASE AS name, 'U' COLLATE NOCASE AS xtype FROM sqlite_master WHERE type='table'");
+                Exec(db, SysObjectsView);
             }
             using (SqliteConnection master = Open(this.FileOf("master")))
             using (SqliteCommand command = new SqliteCommand("INSERT INTO sysdatabases (name) VALUES (@name)", master))
