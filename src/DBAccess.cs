@@ -78,7 +78,7 @@ namespace DBEnginSys
                 if (showProgress)
                 {
                     // The progress total counts both SQL files and COM components of every
-                    // database, which matches how ExecuteOneDBSql walks them.
+                    // database, which matches how the loop below walks them.
                     this.theProgress = new Progress(this, this.GetScriptCount(databaseList));
                     this.theProgress.Show();
                 }
@@ -94,11 +94,12 @@ namespace DBEnginSys
                     dbName = this.sqlClientConnectionStr + database.DBName;
                     strAdoCnn = this.adoConnectionStr + database.DBName;
                     this.ExecuteOneDBSql(database.SqlFiles, dbName, strAdoCnn);
-                    // The patch flag is written only after every script of this database has run,
-                    // because any failure in ExecuteOneDBSql escapes before this line. It runs
-                    // even when the database had no scripts.
+                    this.ExcuteCom(database.DBName, database.ComList, strAdoCnn);
+                    // The patch flag is written only after every script and component of this
+                    // database has run, because any failure in ExecuteOneDBSql or ExcuteCom escapes
+                    // before this line. It runs even when the database had no scripts.
                     this.SavePatchFlagToDB(database);
-                    if (database.SqlFiles.Count > 0)
+                    if ((database.SqlFiles.Count > 0) || (database.ComList.Count > 0))
                     {
                         Common.WriteServieLog("结束升级数据库 " + database.DBName);
                     }
@@ -117,6 +118,7 @@ namespace DBEnginSys
                 if (this.theProgress != null)
                 {
                     this.theProgress.Dispose();
+                    this.theProgress = null;
                 }
             }
         }
@@ -132,16 +134,16 @@ namespace DBEnginSys
             SqlConnection conn = new SqlConnection();
             conn.ConnectionString = conStr;
             conn.Open();
-            // The name is read back from the connection string so that the name-prefix rules below
-            // use the catalog actually connected to.
-            string dbName = this.GetDBName(conStr);
-            // Languages and plugins are loaded once per database and reused for every file; either
-            // call throws when the lookup fails, before any script runs.
-            ArrayList dbLanguages = this.GetDBLanguages(conn, dbName);
-            ArrayList dbPlugins = this.GetDBPlugins(conn, dbName);
             SqlTransaction trans = null;
             try
             {
+                // The name is read back from the connection string so that the name-prefix rules
+                // below use the catalog actually connected to.
+                string dbName = this.GetDBName(conStr);
+                // Languages and plugins are loaded once per database and reused for every file;
+                // either call throws when the lookup fails, before any script runs.
+                ArrayList dbLanguages = this.GetDBLanguages(conn, dbName);
+                ArrayList dbPlugins = this.GetDBPlugins(conn, dbName);
                 string msg = "";
                 // The version check runs before the first script, so a mismatch leaves the
                 // database untouched; the message box is owned by the progress window when one is
@@ -223,11 +225,17 @@ namespace DBEnginSys
                             // two nulls leave user and password to the connection string.
                             object[] objArray2 = new object[] { strAdoCnn, null, null, 0 };
                             Microsoft.VisualBasic.Interaction.CallByName(obj2, "Open", Microsoft.VisualBasic.CallType.Method, objArray2);
-                            object obj3 = Microsoft.VisualBasic.Interaction.CreateObject(str, "");
-                            object[] objArray3 = new object[] { obj2 };
-                            Microsoft.VisualBasic.Interaction.CallByName(obj3, "UpUfdate", Microsoft.VisualBasic.CallType.Method, objArray3);
-                            object[] objArray4 = new object[0];
-                            Microsoft.VisualBasic.Interaction.CallByName(obj2, "Close", Microsoft.VisualBasic.CallType.Method, objArray4);
+                            try
+                            {
+                                object obj3 = Microsoft.VisualBasic.Interaction.CreateObject(str, "");
+                                object[] objArray3 = new object[] { obj2 };
+                                Microsoft.VisualBasic.Interaction.CallByName(obj3, "UpUfdate", Microsoft.VisualBasic.CallType.Method, objArray3);
+                            }
+                            finally
+                            {
+                                object[] objArray4 = new object[0];
+                                Microsoft.VisualBasic.Interaction.CallByName(obj2, "Close", Microsoft.VisualBasic.CallType.Method, objArray4);
+                            }
                             Common.WriteServieLog(str + " 执行成功");
                             // A count of -1 reports the component without moving the script index,
                             // because COM entries are not numbered like SQL files.
@@ -546,13 +554,13 @@ namespace DBEnginSys
         {
             string str = "";
             string str2 = "";
-            // A missing registry key, an empty registry value or an unreadable database version
-            // all count as a match.
+            // A missing registry key, an empty or missing registry value or an unreadable database
+            // version all count as a match.
             Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey key = localMachine.OpenSubKey(@"SOFTWARE\Ufsoft\WF\V8.700\Version");
             if (key != null)
             {
-                str = key.GetValue("").ToString();
+                str = Convert.ToString(key.GetValue(""));
                 str2 = this.GetDBVersion(conn);
                 if ((str == "") || (str2 == ""))
                 {

@@ -4,7 +4,7 @@ namespace DBEnginSys
 
     /// <summary>
     /// One database of a patch: SqlFiles holds script paths, or COM ProgIDs for entries that do not
-    /// end in ".sql", run in order.
+    /// end in ".sql", run in order; the ProgIDs of ComList run after them.
     /// </summary>
     public class Database
     {

@@ -118,6 +118,15 @@ namespace DBEnginSys.Tests
                 Assert.Equal(new[] { "DBEnginSysTests.Component:-1" }, events);
                 Exception e = Assert.Throws<Exception>(() => access.ExcuteSqlFile(Patch("ufsystem", "DBEnginSysTests.Failing"), server.Config("12.10"), false));
                 Assert.Contains("升级DBEnginSysTests.Failing错误", e.Message);
+
+                DBAccess.ExecuteSql(server.Cn, "CREATE DATABASE [pdm]");
+                DBConfig listed = Patch("pdm");
+                ((Database)listed.DatabaseList[0]).ComList.AddRange(new[] { "DBEnginSysTests.Component", "DBEnginSysTests.Failing" });
+                Component.Received = null;
+                e = Assert.Throws<Exception>(() => access.ExcuteSqlFile(listed, server.Config("12.10"), false));
+                Assert.Contains("升级DBEnginSysTests.Failing错误", e.Message);
+                Assert.IsType<ADODB.Connection>(Component.Received);
+                Assert.DoesNotContain("ua_patchlist", Tables(server, "pdm"));
             }
         }
 
@@ -182,7 +191,9 @@ namespace DBEnginSys.Tests
                 };
                 timer.Start();
 
-                Exception e = Assert.Throws<Exception>(() => new DBAccess().ExcuteSqlFile(patch, server.Config("12.10"), false));
+                DBAccess access = new DBAccess();
+                access.ExcuteSqlFile(new DBConfig(), server.Config("12.10"), true);
+                Exception e = Assert.Throws<Exception>(() => access.ExcuteSqlFile(patch, server.Config("12.10"), false));
 
                 timer.Dispose();
                 Assert.Equal("版本检查不通过", caption);
