@@ -6,7 +6,6 @@ namespace DBEnginSys
     using System.Data.SqlClient;
     using System.IO;
     using System.Text;
-    using System.Threading;
     using System.Windows.Forms;
 
     public class DBAccess
@@ -15,40 +14,13 @@ namespace DBEnginSys
         private string adoConnectionStr = "";
         private DBConfig _dbConfig;
         private SpusConfig _spusConfig;
-        private DBAccess.ProcessEventHandler processMsgHandler;
         private string sqlClientConnectionStr = "";
         private Progress theProgress;
         private string u8Path = "";
         private UFSoft.U8.Framework.ITransSqlScript u8trans = new UFSoft.U8.Framework.TransSqlScript();
         private string u8Version = "";
 
-        public event DBAccess.ProcessEventHandler ProcessMsg
-        {
-            add
-            {
-                DBAccess.ProcessEventHandler current = this.processMsgHandler;
-                DBAccess.ProcessEventHandler processMsg;
-                do
-                {
-                    processMsg = current;
-                    DBAccess.ProcessEventHandler handler2 = (DBAccess.ProcessEventHandler)Delegate.Combine(processMsg, value);
-                    current = Interlocked.CompareExchange(ref this.processMsgHandler, handler2, processMsg);
-                }
-                while (current != processMsg);
-            }
-            remove
-            {
-                DBAccess.ProcessEventHandler current = this.processMsgHandler;
-                DBAccess.ProcessEventHandler processMsg;
-                do
-                {
-                    processMsg = current;
-                    DBAccess.ProcessEventHandler handler2 = (DBAccess.ProcessEventHandler)Delegate.Remove(processMsg, value);
-                    current = Interlocked.CompareExchange(ref this.processMsgHandler, handler2, processMsg);
-                }
-                while (current != processMsg);
-            }
-        }
+        public event ProcessEventHandler ProcessMsg;
 
         public void ExcuteSqlFile(DBConfig dbConfig, SpusConfig spusConfig, bool showProgress)
         {
@@ -335,9 +307,9 @@ namespace DBEnginSys
         /// </summary>
         protected virtual void OnProcessEvent(string txt, string fileName, int icount)
         {
-            if (this.processMsgHandler != null)
+            if (this.ProcessMsg != null)
             {
-                this.processMsgHandler(txt, fileName, icount);
+                this.ProcessMsg(txt, fileName, icount);
             }
         }
 
