@@ -7,6 +7,7 @@ namespace DBEnginSys
     using System.IO;
     using System.Text;
     using System.Windows.Forms;
+    using Microsoft.VisualBasic;
 
     public class DBAccess
     {
@@ -161,11 +162,11 @@ namespace DBEnginSys
 
         private void ExcuteCom(string dbName, string comName, string strAdoCnn)
         {
-            ArrayList sqlFiles = new ArrayList();
-            sqlFiles.Add(comName);
+            ArrayList comList = new ArrayList();
+            comList.Add(comName);
             try
             {
-                this.ExcuteCom(dbName, sqlFiles, strAdoCnn);
+                this.ExcuteCom(dbName, comList, strAdoCnn);
             }
             catch (Exception exception)
             {
@@ -181,41 +182,37 @@ namespace DBEnginSys
         {
             if ((dbName != "") && (comList.Count != 0))
             {
-                foreach (string str in comList)
+                foreach (string comName in comList)
                 {
-                    if ((str.Trim() != ""))
+                    if (comName.Trim() != "")
                     {
                         try
                         {
-                            object obj2 = Microsoft.VisualBasic.Interaction.CreateObject("ADODB.Connection", "");
+                            object adoConnection = Interaction.CreateObject("ADODB.Connection", "");
                             // The same 999 value is set for both the connect and the command
                             // timeout before Open, since ADO reads them at open and execute time.
-                            object[] args = new object[] { 999 };
-                            Microsoft.VisualBasic.Interaction.CallByName(obj2, "ConnectionTimeout", Microsoft.VisualBasic.CallType.Let, args);
-                            Microsoft.VisualBasic.Interaction.CallByName(obj2, "CommandTimeout", Microsoft.VisualBasic.CallType.Let, args);
+                            Interaction.CallByName(adoConnection, "ConnectionTimeout", CallType.Let, 999);
+                            Interaction.CallByName(adoConnection, "CommandTimeout", CallType.Let, 999);
                             // The trailing 0 is the Options argument of ADO Connection.Open; the
                             // two nulls leave user and password to the connection string.
-                            object[] objArray2 = new object[] { strAdoCnn, null, null, 0 };
-                            Microsoft.VisualBasic.Interaction.CallByName(obj2, "Open", Microsoft.VisualBasic.CallType.Method, objArray2);
+                            Interaction.CallByName(adoConnection, "Open", CallType.Method, strAdoCnn, null, null, 0);
                             try
                             {
-                                object obj3 = Microsoft.VisualBasic.Interaction.CreateObject(str, "");
-                                object[] objArray3 = new object[] { obj2 };
-                                Microsoft.VisualBasic.Interaction.CallByName(obj3, "UpUfdate", Microsoft.VisualBasic.CallType.Method, objArray3);
+                                object component = Interaction.CreateObject(comName, "");
+                                Interaction.CallByName(component, "UpUfdate", CallType.Method, adoConnection);
                             }
                             finally
                             {
-                                object[] objArray4 = new object[0];
-                                Microsoft.VisualBasic.Interaction.CallByName(obj2, "Close", Microsoft.VisualBasic.CallType.Method, objArray4);
+                                Interaction.CallByName(adoConnection, "Close", CallType.Method);
                             }
-                            Common.WriteServieLog(str + " 执行成功");
+                            Common.WriteServieLog(comName + " 执行成功");
                             // A count of -1 reports the component without moving the script index,
                             // because COM entries are not numbered like SQL files.
-                            this.OnProcessEvent("  " + str + "\r\n", str, -1);
+                            this.OnProcessEvent("  " + comName + "\r\n", comName, -1);
                         }
                         catch (Exception exception)
                         {
-                            throw new Exception(string.Format("升级{0}错误:{1}\n数据库升级已取消。", str, exception.Message));
+                            throw new Exception(string.Format("升级{0}错误:{1}\n数据库升级已取消。", comName, exception.Message));
                         }
                     }
                 }
