@@ -45,7 +45,7 @@ namespace DBEnginSys
         {
             try
             {
-                string dbName = "";
+                string strSqlCnn = "";
                 string strAdoCnn = "";
                 this.ClearTempData();
                 if (showProgress)
@@ -64,9 +64,9 @@ namespace DBEnginSys
                     // The per-database connection string is built by appending the name, so
                     // SqlClientConnectionStr and AdoConnectionStr must end with an open "initial
                     // catalog=" key.
-                    dbName = this.sqlClientConnectionStr + database.DBName;
+                    strSqlCnn = this.sqlClientConnectionStr + database.DBName;
                     strAdoCnn = this.adoConnectionStr + database.DBName;
-                    this.ExecuteOneDBSql(database.SqlFiles, dbName, strAdoCnn);
+                    this.ExecuteOneDBSql(database.SqlFiles, strSqlCnn, strAdoCnn);
                     this.ExcuteCom(database.DBName, database.ComList, strAdoCnn);
                     // The patch flag is written only after every script and component of this
                     // database has run, because any failure in ExecuteOneDBSql or ExcuteCom escapes
@@ -244,12 +244,12 @@ namespace DBEnginSys
                     // 0x1c20 is 7200 seconds per batch.
                     command.CommandTimeout = 0x1c20;
                     command.Transaction = trans;
-                    string str3 = "";
-                    while ((str3 = reader.ReadLine()) != null)
+                    string line = "";
+                    while ((line = reader.ReadLine()) != null)
                     {
                         // Lines equal to GO, ignoring case, tabs and outer spaces, end a batch;
                         // the GO line itself is never sent to the server.
-                        if (this.IsGo(str3))
+                        if (this.IsGo(line))
                         {
                             cmdText = this.GetExecSql(builder.ToString());
                             if (cmdText.Trim() != "")
@@ -264,7 +264,7 @@ namespace DBEnginSys
                         {
                             // Lines are joined with "\n" only, whatever the file's line endings
                             // were.
-                            builder.Append(str3 + "\n");
+                            builder.Append(line + "\n");
                         }
                     }
                     // The text after the last GO, or the whole file when it has none, is sent as a
@@ -294,7 +294,7 @@ namespace DBEnginSys
                 }
                 // The builder still holds the batch that failed, so the message shows the
                 // statement text that was running.
-                throw new Exception(string.Concat(new object[] { "运行脚本", filename, "时出错，出错语句：", builder, "，错误信息：", exception.Message }));
+                throw new Exception("运行脚本" + filename + "时出错，出错语句：" + builder + "，错误信息：" + exception.Message);
             }
         }
 
@@ -349,9 +349,9 @@ namespace DBEnginSys
                     }
                 }
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                MessageBox.Show("记录升级日志时出现错误:\n" + exception2.Message + "\n数据库:" + database.DBName, "DBEnginSys", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show("记录升级日志时出现错误:\n" + exception.Message + "\n数据库:" + database.DBName, "DBEnginSys", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
             finally
             {
@@ -389,13 +389,12 @@ namespace DBEnginSys
         private string UpdatePatchListSql(string configFile)
         {
             string patchNumber = this.GetPatchNumber(configFile).Replace("'", "''");
-            StringBuilder builder2 = new StringBuilder();
-            builder2 = new StringBuilder();
-            builder2.Append(" if exists(select 1 from UA_PatchList where patchNumber=N'" + patchNumber + "')\t\t\t\t\t     \n");
-            builder2.Append(" \tupdate UA_PatchList set lastExecutionDate=getDate() where patchNumber=N'" + patchNumber + "'     \n");
-            builder2.Append(" else\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t         \n");
-            builder2.Append(" \tinsert into UA_PatchList (patchNumber,firstExecutionDate,lastExecutionDate) values(N'" + patchNumber + "',getDate(),getDate())  ");
-            return builder2.ToString();
+            StringBuilder builder = new StringBuilder();
+            builder.Append(" if exists(select 1 from UA_PatchList where patchNumber=N'" + patchNumber + "')\t\t\t\t\t     \n");
+            builder.Append(" \tupdate UA_PatchList set lastExecutionDate=getDate() where patchNumber=N'" + patchNumber + "'     \n");
+            builder.Append(" else\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t         \n");
+            builder.Append(" \tinsert into UA_PatchList (patchNumber,firstExecutionDate,lastExecutionDate) values(N'" + patchNumber + "',getDate(),getDate())  ");
+            return builder.ToString();
         }
 
         private bool DBExists(SqlConnection conn, string dbName)
@@ -521,24 +520,24 @@ namespace DBEnginSys
 
         private bool ValidU8Version(string dbName, SqlConnection conn, ref string msg)
         {
-            string str = "";
-            string str2 = "";
+            string setupVersion = "";
+            string dbVersion = "";
             // A missing registry key, an empty or missing registry value or an unreadable database
             // version all count as a match.
             Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey key = localMachine.OpenSubKey(@"SOFTWARE\Ufsoft\WF\V8.700\Version");
             if (key != null)
             {
-                str = Convert.ToString(key.GetValue(""));
-                str2 = this.GetDBVersion(conn);
-                if ((str == "") || (str2 == ""))
+                setupVersion = Convert.ToString(key.GetValue(""));
+                dbVersion = this.GetDBVersion(conn);
+                if ((setupVersion == "") || (dbVersion == ""))
                 {
                     return true;
                 }
                 // The comparison is on the whole trimmed text, ignoring case only.
-                if (str.Trim().ToLower() != str2.Trim().ToLower())
+                if (setupVersion.Trim().ToLower() != dbVersion.Trim().ToLower())
                 {
-                    msg = "安装盘版本为" + str + "," + dbName + "库版本为" + str2 + ",版本不匹配,无法升级!";
+                    msg = "安装盘版本为" + setupVersion + "," + dbName + "库版本为" + dbVersion + ",版本不匹配,无法升级!";
                     return false;
                 }
             }
@@ -702,13 +701,13 @@ namespace DBEnginSys
                 return new ArrayList();
             }
             ArrayList list = new ArrayList();
-            ArrayList list2 = new ArrayList();
+            ArrayList dbNames = new ArrayList();
             DataSet dataSet = new DataSet();
             SqlDataAdapter adapter = new SqlDataAdapter();
             // Both prefixes are seven characters long, so this takes the three characters after
             // "UFData_" or "UFMeta_".
-            string str = dbName.Substring(7, 3);
-            string str2 = "";
+            string accId = dbName.Substring(7, 3);
+            string strSql = "";
             try
             {
                 SqlCommand command;
@@ -717,44 +716,43 @@ namespace DBEnginSys
                     // A UFData_ database reads only its own plugins; a UFMeta_ database collects
                     // the plugins of every existing UFData_ database of the same account found in
                     // UA_Period.
-                    list2.Add(dbName);
+                    dbNames.Add(dbName);
                 }
                 else
                 {
                     dataSet = new DataSet();
                     adapter = new SqlDataAdapter();
-                    str2 = "SELECT name FROM master..sysdatabases WHERE name IN ";
-                    str2 = str2 + "(SELECT DISTINCT 'UFData_'+cAcc_Id+'_'+CAST(iYear AS nvarchar(10)) FROM UFSystem..UA_Period WHERE cAcc_Id=@accId)";
-                    command = new SqlCommand(str2, cn);
+                    strSql = "SELECT name FROM master..sysdatabases WHERE name IN ";
+                    strSql = strSql + "(SELECT DISTINCT 'UFData_'+cAcc_Id+'_'+CAST(iYear AS nvarchar(10)) FROM UFSystem..UA_Period WHERE cAcc_Id=@accId)";
+                    command = new SqlCommand(strSql, cn);
                     command.CommandType = CommandType.Text;
-                    command.Parameters.AddWithValue("@accId", str);
+                    command.Parameters.AddWithValue("@accId", accId);
                     adapter.SelectCommand = command;
                     adapter.Fill(dataSet);
                     foreach (System.Data.DataRow row in dataSet.Tables[0].Rows)
                     {
-                        if (!list2.Contains(row[0].ToString().ToLower()))
+                        if (!dbNames.Contains(row[0].ToString().ToLower()))
                         {
-                            list2.Add(row[0].ToString().ToLower());
+                            dbNames.Add(row[0].ToString().ToLower());
                         }
                     }
                 }
-                foreach (string str3 in list2)
+                foreach (string name in dbNames)
                 {
                     dataSet = new DataSet();
                     adapter = new SqlDataAdapter();
-                    string quotedName = "[" + str3.Replace("]", "]]") + "]";
+                    string quotedName = "[" + name.Replace("]", "]]") + "]";
                     // Yearly databases without AA_Plugins return an empty row set instead of an
                     // error, so they add no plugins.
-                    string[] textArray1 = new string[] { "IF OBJECT_ID(N'", quotedName.Replace("'", "''"), "..AA_Plugins') IS NOT NULL SELECT cPluginID FROM ", quotedName, "..AA_Plugins ELSE SELECT 1 AS cPluginID WHERE 1=2 " };
-                    command = new SqlCommand(string.Concat(textArray1), cn);
+                    command = new SqlCommand("IF OBJECT_ID(N'" + quotedName.Replace("'", "''") + "..AA_Plugins') IS NOT NULL SELECT cPluginID FROM " + quotedName + "..AA_Plugins ELSE SELECT 1 AS cPluginID WHERE 1=2 ", cn);
                     command.CommandType = CommandType.Text;
                     adapter.SelectCommand = command;
                     adapter.Fill(dataSet);
-                    foreach (System.Data.DataRow row2 in dataSet.Tables[0].Rows)
+                    foreach (System.Data.DataRow row in dataSet.Tables[0].Rows)
                     {
-                        if (!list.Contains(row2[0].ToString().ToLower()))
+                        if (!list.Contains(row[0].ToString().ToLower()))
                         {
-                            list.Add(row2[0].ToString().ToLower());
+                            list.Add(row[0].ToString().ToLower());
                         }
                     }
                 }
