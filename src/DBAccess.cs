@@ -928,17 +928,17 @@ namespace DBEnginSys
                 {
                     strSql = "select name from sysdatabases where name ='ufsystem'";
                     dataSet = ExecuteDataSet(cnStr, strSql);
-                    foreach (System.Data.DataRow row2 in dataSet.Tables[0].Rows)
+                    foreach (System.Data.DataRow row in dataSet.Tables[0].Rows)
                     {
-                        list.Add(row2[0].ToString());
+                        list.Add(row[0].ToString());
                     }
                 }
                 if (list.Count == 0)
                 {
-                    string pDMDBName = GetPDMDBName(cnStr);
-                    if (pDMDBName != "")
+                    string pdmDBName = GetPDMDBName(cnStr);
+                    if (pdmDBName != "")
                     {
-                        list.Add("[PDM]" + pDMDBName);
+                        list.Add("[PDM]" + pdmDBName);
                     }
                 }
                 return list;
@@ -1048,7 +1048,7 @@ namespace DBEnginSys
         {
             string dbName = "";
             msg = "";
-            bool flag2;
+            bool result;
             if (config.UFDataList.Count == 0)
             {
                 return true;
@@ -1056,24 +1056,23 @@ namespace DBEnginSys
             try
             {
                 testConnString(GetConnectString(config, "ufsystem"));
-                foreach (string str2 in config.UFDataList)
+                foreach (string name in config.UFDataList)
                 {
-                    dbName = str2;
-                    testConnString(GetConnectString(config, str2));
+                    dbName = name;
+                    testConnString(GetConnectString(config, name));
                 }
-                flag2 = true;
+                result = true;
             }
             catch (Exception exception)
             {
                 msg = "数据库 " + dbName + " " + exception.Message;
-                flag2 = false;
+                result = false;
             }
-            return flag2;
+            return result;
         }
 
         private static string GetConnectString(SpusConfig config, string dbName)
         {
-            string connectionString = string.Empty;
             if (config.WindowsAuth)
             {
                 // The password is wrapped in double quotes so that ";" inside it does not split
@@ -1111,7 +1110,7 @@ namespace DBEnginSys
         public static string GetPDMDBName(string cnStr)
         {
             string strSql = "";
-            string str2 = "";
+            string pdmDBName = "";
             DataSet dataSet = new DataSet();
             try
             {
@@ -1121,9 +1120,9 @@ namespace DBEnginSys
                 dataSet = ExecuteDataSet(cnStr, strSql);
                 foreach (System.Data.DataRow row in dataSet.Tables[0].Rows)
                 {
-                    str2 = row[0].ToString();
+                    pdmDBName = row[0].ToString();
                 }
-                return str2;
+                return pdmDBName;
             }
             catch
             {
