@@ -8,6 +8,7 @@ namespace DBEnginSys
     using System.Text;
     using System.Windows.Forms;
     using Microsoft.VisualBasic;
+    using Microsoft.Win32;
 
     public class DBAccess
     {
@@ -498,7 +499,7 @@ namespace DBEnginSys
                 {
                     // Plugin filtering applies only to UFData_ and UFMeta_ databases from 8.90 on;
                     // all other files in a subfolder pass.
-                    if (!((!dbName.Trim().ToLower().StartsWith("ufdata_") && !dbName.Trim().ToLower().StartsWith("ufmeta_")) || this.BeforVersion(8.9f)))
+                    if ((dbName.Trim().ToLower().StartsWith("ufdata_") || dbName.Trim().ToLower().StartsWith("ufmeta_")) && !this.BeforVersion(8.9f))
                     {
                         string item = fileName.Substring(0, fileName.IndexOf(@"\"));
                         return dbPlugins.Contains(item);
@@ -524,8 +525,7 @@ namespace DBEnginSys
             string dbVersion = "";
             // A missing registry key, an empty or missing registry value or an unreadable database
             // version all count as a match.
-            Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
-            Microsoft.Win32.RegistryKey key = localMachine.OpenSubKey(@"SOFTWARE\Ufsoft\WF\V8.700\Version");
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Ufsoft\WF\V8.700\Version");
             if (key != null)
             {
                 setupVersion = Convert.ToString(key.GetValue(""));
